@@ -196,6 +196,17 @@ namespace Elderix.Engines
         public string BlockScriptPath => BlockLispPath; // Alias for BlockLispPath
     }
 
+    public interface IPdfConversionEngine
+    {
+        string EngineId { get; }
+        string DisplayName { get; }
+        bool IsCommercial { get; }
+        void Initialize(ConversionContext ctx);
+        ConversionResult ConvertPdf(ConversionRequest req);
+        void CleanupGeometry(ConversionContext ctx, GeometryDocument doc);
+        OutputResult GenerateOutput(ConversionContext ctx, GeometryDocument doc, string outputPath);
+    }
+
     public class OpenSourceLibraryInfo
     {
         public string Name {get; set;}

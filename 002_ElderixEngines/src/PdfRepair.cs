@@ -26,7 +26,7 @@ namespace Elderix.Engines
 
         // ------------------------------------------------------------------ tokenizer
 
-        private static List<COp> Tokenize(byte[] data, out bool unmeasuredImage)
+        internal static List<COp> Tokenize(byte[] data, out bool unmeasuredImage)
         {
             // Splits a content stream into operator records. Operands collect until the next
             // keyword. S is the first operand's offset, or the keyword's when there are none, and
@@ -91,7 +91,7 @@ namespace Elderix.Engines
         // ------------------------------------------------------------------ matrices
 
         // PDF row-vector convention: p' = p . M. Concatenation: (a . b) = a applied first, then b.
-        private static double[] Mul(double[] a, double[] b)
+        internal static double[] Mul(double[] a, double[] b)
         {
             return new[] {
                 a[0]*b[0] + a[1]*b[2], a[0]*b[1] + a[1]*b[3],
@@ -180,7 +180,7 @@ namespace Elderix.Engines
             public List<List<double[]>> Flat;
         }
 
-        private sealed class COp
+        internal sealed class COp
         {
             /// <summary>
             /// Op is the keyword; S to E is its byte range in the content, operands included.
