@@ -42,3 +42,11 @@ namespace Elderix.Engines.Tests
         }
     }
 }
+
+namespace Elderix.Engines.Tests
+{
+    internal static class Approx
+    {
+        public static bool Near(this double a, double b, double tol = 0.01) { return System.Math.Abs(a - b) <= tol; }
+    }
+}
