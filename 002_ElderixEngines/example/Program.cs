@@ -21,6 +21,8 @@ namespace Elderix.Engines.Example
                     IPdfConversionEngine engine = PdfConversionEngineRegistry.Get(args[1]);
                     int page = int.Parse(args[3], CultureInfo.InvariantCulture);
                     var ctx = new ConversionContext(engine.EngineId, 2540, page) { PdfPath = args[2], BlockDetectRepeated = args.Length > 5 && args[5] == "blocks" };
+                    // Detection alone only finds the symbols; creating them is what makes blocks.
+                    ctx.BlockCreateAuto = ctx.BlockDetectRepeated;
                     engine.Initialize(ctx);
                     ConversionResult result = engine.ConvertPdf(new ConversionRequest(args[2], page, 2540));
                     if (!result.Success) { Console.WriteLine("failed: " + result.ErrorMessage); return 1; }
