@@ -65,8 +65,8 @@ namespace Elderix.Setup
 
                 // Both packages are hashed before any older copy is removed, so a damaged setup
                 // file fails without uninstalling what is there.
-                if (!VerifyResource("ELDERIX.Payload.zip", "07833DC49E5CC0CCE6DAD166D2E617A16A097B1D436C296509B411CA7A0B6286") ||
-                    !VerifyResource("ELDERIX.Help.zip", "08C7F628313E170A4966918CD0BCD63AD46A1CDB2E201F8A341EC6CA64C04F4C"))
+                if (!VerifyResource("ELDERIX.Payload.zip", SetupInfo.PayloadSha256) ||
+                    !VerifyResource("ELDERIX.Help.zip", SetupInfo.HelpSha256))
                 {
                     r.Fail(4, "This setup file is damaged or incomplete. Download it again.");
                     return r;

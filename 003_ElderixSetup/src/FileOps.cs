@@ -16,9 +16,9 @@ namespace Elderix.Setup
     {
         public static void ExtractZip(Stream zipStream, string destination)
         {
-            // The root ends in exactly one backslash, so the prefix check cannot accept a sibling
+            // The root ends in exactly one separator, so the prefix check cannot accept a sibling
             // such as "stage2" for "stage".
-            string root = Path.GetFullPath(destination).TrimEnd('\\') + "\\";
+            string root = Path.GetFullPath(destination).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(root);
             using (ZipArchive zip = new ZipArchive(zipStream, ZipArchiveMode.Read))
             {

@@ -132,7 +132,7 @@ namespace Elderix.Setup
             acad = Discovery.FindAutoCad(true);
             FillWelcome();
             // A scope given in the options wins over the suggested default unless it is Unknown.
-            InstallScope suggest = opts.Scope != InstallScope.Unknown ? opts.Scope : Program.DefaultScope();
+            InstallScope suggest = opts.Scope != InstallScope.Unspecified ? opts.Scope : Program.DefaultScope();
             (suggest == InstallScope.CurrentUser ? (RadioButton)rbMe : rbAll).Checked = true;
             ShowPage(0);
         }
