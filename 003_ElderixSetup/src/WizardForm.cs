@@ -131,7 +131,7 @@ namespace Elderix.Setup
             // the wizard is open is not seen.
             acad = Discovery.FindAutoCad(true);
             FillWelcome();
-            // A scope given in the options wins over the suggested default unless it is Unknown.
+            // A scope given in the options wins over the suggested default unless it is Unspecified.
             InstallScope suggest = opts.Scope != InstallScope.Unspecified ? opts.Scope : Program.DefaultScope();
             (suggest == InstallScope.CurrentUser ? (RadioButton)rbMe : rbAll).Checked = true;
             ShowPage(0);
