@@ -91,7 +91,7 @@ namespace Elderix.Engines
             byte[] content = pdf.PageContent(page);
             if (content == null || content.Length == 0) return doc;
             var run = new Run { Pdf = pdf, Doc = doc, K = k, Split = splitSubpaths, Curves = keepCurves };
-            Interpret(run, content, page.Resources, new State { Ctm = m });
+            Interpret(run, content, page.Resources, new State { Ctm = m }, null);
             return doc;
         }
 
@@ -99,7 +99,7 @@ namespace Elderix.Engines
         private static GeomPoint Tp(double[] m, double x, double y) { return new GeomPoint(m[0] * x + m[2] * y + m[4], m[1] * x + m[3] * y + m[5]); }
         private static Dictionary<string, object> Dict(PdfFile pdf, Dictionary<string, object> d, string key) { return d != null && d.ContainsKey(key) ? pdf.RDict(d[key]) : null; }
 
-        private static void Interpret(Run run, byte[] content, Dictionary<string, object> res, State gs)
+        private static void Interpret(Run run, byte[] content, Dictionary<string, object> res, State gs, string baseLayer)
         {
             PdfFile pdf = run.Pdf;
             bool unmeasured;
@@ -112,7 +112,7 @@ namespace Elderix.Engines
             {
                 List<object> a = op.A;
                 int n = a.Count;
-                string layer = layers.Count > 0 ? layers.Peek() : null;
+                string layer = layers.Count > 0 ? layers.Peek() : baseLayer;
                 switch (op.Op)
                 {
                     case "q": stack.Push(gs.Copy()); break;
@@ -199,7 +199,7 @@ namespace Elderix.Engines
                             int saved = run.GroupId;
                             if (run.Depth == 0) run.GroupId = ++run.Groups;
                             run.Depth++;
-                            try { Interpret(run, data, Dict(pdf, xs.Dict, "Resources") ?? res, inner); }
+                            try { Interpret(run, data, Dict(pdf, xs.Dict, "Resources") ?? res, inner, layer); }
                             finally { run.Depth--; run.GroupId = saved; }
                         }
                         break;

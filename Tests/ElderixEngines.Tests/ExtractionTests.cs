@@ -89,10 +89,11 @@ namespace Elderix.Engines.Tests
         public void OptionalContentNamesTheLayer()
         {
             var doc = Extract("StreamSplit",
-                "/OC /L1 BDC 0 0 m 1 0 l S /Span <<>> BDC 0 0 m 2 0 l S EMC BT /F1 10 Tf (a) Tj ET EMC 0 0 m 3 0 l S",
-                "<< /Properties << /L1 5 0 R >> /Font << /F1 6 0 R >> >>", "/MediaBox [0 0 200 100]",
-                "<< /Type /OCG /Name (Walls) >>", "<< /Type /Font /Subtype /Type1 >>");
-            Assert.Equal(new[] { "Walls", "Walls", "PDF_Geometry" }, doc.Lines.Select(l => l.Layer));
+                "/OC /L1 BDC 0 0 m 1 0 l S /Span <<>> BDC 0 0 m 2 0 l S EMC BT /F1 10 Tf (a) Tj ET /Fm Do EMC 0 0 m 3 0 l S",
+                "<< /Properties << /L1 5 0 R >> /Font << /F1 6 0 R >> /XObject << /Fm 7 0 R >> >>", "/MediaBox [0 0 200 100]",
+                "<< /Type /OCG /Name (Walls) >>", "<< /Type /Font /Subtype /Type1 >>", MiniPdf.Stream("/Subtype /Form /BBox [0 0 9 9]", "0 0 m 4 0 l S"));
+            // A form drawn inside the group is on its layer too.
+            Assert.Equal(new[] { "Walls", "Walls", "Walls", "PDF_Geometry" }, doc.Lines.Select(l => l.Layer));
             Assert.Equal("Walls", doc.Texts.Single().Layer);
         }
 
