@@ -39,7 +39,8 @@ namespace Elderix.Setup
                     "/log <file>\twrite the log to this file\n" +
                     "/launch (/run)\topen the DWG Sheet Stream window\n" +
                     "/userappdata, /userlocalappdata, /userprograms <folder>\tthe user's folders\n" +
-                    "/help (/?, /h)\tthis list", Product.Name + " Setup");
+                    "/help (/?, /h)\tthis list\n" +
+                    "/elevated, /result <file>, /fromtemp\tused by setup itself", Product.Name + " Setup");
                 return ExitCodes.Success;
             }
             bool installedCopy = args.Length == 0 && new[] { InstallScope.AllUsers, InstallScope.CurrentUser }

@@ -101,7 +101,6 @@ namespace Elderix.Setup.Tests
                 Assert.Equal("Install", next.Text);
                 Assert.Contains(Path.Combine(home, "roam"), ((Label)field("readyTarget")).Text);
                 Assert.Equal(2, (int)field("page"));
-                form.ExitCode = 0;
             }
         }
 
