@@ -76,7 +76,7 @@ namespace Elderix.Engines
             if (pageNumber < 1 || pageNumber > pages.Count) throw new ArgumentOutOfRangeException(nameof(pageNumber));
             PdfFile.PageInfo page = pages[pageNumber - 1];
             double[] box = PdfTextFix.OcrRenderBox(page);
-            double k = (scaleFactor > 0 ? scaleFactor : 2540.0) / 72.0, w = box[2] - box[0], h = box[3] - box[1];
+            double k = scaleFactor / 72.0, w = box[2] - box[0], h = box[3] - box[1];
             bool sideways = page.Rotate == 90 || page.Rotate == 270;
             var doc = new GeometryDocument { SourcePdfPath = pdfPath, PageWidthWorld = (sideways ? h : w) * k, PageHeightWorld = (sideways ? w : h) * k };
             // Page space to drawing units: shift to the box corner, turn clockwise by /Rotate, scale.
@@ -159,7 +159,8 @@ namespace Elderix.Engines
                         {
                             bool stroke = op.Op != "f" && op.Op != "F" && op.Op != "f*";
                             bool fill = op.Op != "S" && op.Op != "s";
-                            if (op.Op == "s" || op.Op == "b" || op.Op == "b*") foreach (Sub sp in subs) sp.Closed = true;
+                            // s closes the current subpath; filling closes every one in Emit.
+                            if (op.Op == "s" && cur != null) cur.Closed = true;
                             int aci = Aci(stroke ? gs.Stroke : gs.Fill);
                             double lw = gs.Lw * Math.Sqrt(Math.Abs(gs.Ctm[0] * gs.Ctm[3] - gs.Ctm[1] * gs.Ctm[2])) / run.K * 25.4 / 72.0;
                             foreach (Sub sp in subs) Emit(run, sp, fill, layer, aci, lw);

@@ -29,6 +29,12 @@ namespace Elderix.Engines.Tests
             // The last curve ends where y says.
             Assert.Contains(doc.Lines, l => l.X2.Near(90) && l.Y2.Near(0));
 
+            // s closes only the subpath it ends: the open one before it stays one line.
+            var s = Extract("StreamSplit", "0 0 m 5 0 l 20 0 m 25 0 l 25 5 l s");
+            Assert.Equal(4, s.Lines.Count);
+            Assert.Contains(s.Lines, l => l.X1 == 25 && l.Y1 == 5 && l.X2 == 20 && l.Y2 == 0);
+            Assert.DoesNotContain(s.Lines, l => l.X1 == 5 && l.X2 == 0);
+
             var merged = Extract("StreamMerge", "0 0 m 10 0 l 10 10 l h S 20 0 5 5 re f 40 0 m 50 0 l 50 10 l S");
             Assert.Equal(2, merged.Polylines.Count(p => p.IsClosed));
             Assert.Equal(new[] { 20.0, 25, 25, 20 }, merged.Polylines.Single(p => p.Points[0].X == 20).Points.Select(p => p.X));
