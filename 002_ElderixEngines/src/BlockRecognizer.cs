@@ -219,25 +219,24 @@ namespace Elderix.Engines
                 var emissiveIndex = 1;
                 foreach (var grp in symbolGroups) {
                     var members = grp.ToList();
-                    // The first member's geometry becomes the definition in its own normalized
-                    // frame. Its insert therefore gets scale 1 and rotation equal to its reference
-                    // angle. A member with Scale 20 against rep.Scale 10 gets scale 2.
+                    // The first member's geometry, at its own size, becomes the definition, centred
+                    // and unrotated. Its insert therefore gets scale 1 and rotation equal to its
+                    // reference angle. A member with Scale 20 against rep.Scale 10 gets scale 2.
                     var rep = members[0];
                     var symbolName = string.Format(CultureInfo.InvariantCulture, "ELDERIX_SYM_{0:000}", emissiveIndex++);
                     // With BlockCreateAuto off, nothing is emitted or removed, though symbol
                     // numbers still advance.
                     if (ctx.BlockCreateAuto) {
                         var def = new GeomBlockDef(symbolName);
-                        // Inverse of the insert transform: shift to the centre, divide by scale,
-                        // then rotate by minus the reference angle.
+                        // Keeps the first member's size: shift to the centre, then rotate by
+                        // minus the reference angle.
                         var cosInv = Math.Cos(-rep.RefAngleRad);
                         var sinInv = Math.Sin(-rep.RefAngleRad);
-                        var invScale = 1.0 / Math.Max(1e-6, rep.Scale);
                         foreach (var seg in rep.Segs) {
-                            var x1 = (seg.X1 - rep.Cx) * invScale;
-                            var y1 = (seg.Y1 - rep.Cy) * invScale;
-                            var x2 = (seg.X2 - rep.Cx) * invScale;
-                            var y2 = (seg.Y2 - rep.Cy) * invScale;
+                            var x1 = seg.X1 - rep.Cx;
+                            var y1 = seg.Y1 - rep.Cy;
+                            var x2 = seg.X2 - rep.Cx;
+                            var y2 = seg.Y2 - rep.Cy;
                             var nx1 = x1 * cosInv - y1 * sinInv;
                             var ny1 = x1 * sinInv + y1 * cosInv;
                             var nx2 = x2 * cosInv - y2 * sinInv;

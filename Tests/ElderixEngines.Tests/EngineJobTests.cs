@@ -1,6 +1,9 @@
+using System;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Elderix.Engines.Tests
@@ -70,6 +73,12 @@ namespace Elderix.Engines.Tests
             string lsp = File.ReadAllText(output.BlockLispPath);
             Assert.Contains("(cons 0 \"BLOCK\")", lsp);
             Assert.Equal(2, lsp.Split(new[] { "(cons 0 \"INSERT\")" }, System.StringSplitOptions.None).Length - 1);
+            // The form's first line is 10 pt long: at scale 72, 10 units at its insert's scale.
+            string num = @"(-?[\d.]+)";
+            var line = Regex.Match(lsp, @"\(cons 0 ""LINE""\).*?\(list " + num + " " + num + @" 0\.0\)\) \(cons 11 \(list " + num + " " + num);
+            double[] v = Enumerable.Range(1, 4).Select(i => double.Parse(line.Groups[i].Value, CultureInfo.InvariantCulture)).ToArray();
+            double scale = double.Parse(Regex.Match(lsp, @"\(cons 41 (?:\(\* )?" + num).Groups[1].Value, CultureInfo.InvariantCulture);
+            Assert.Equal(10, Math.Sqrt((v[2] - v[0]) * (v[2] - v[0]) + (v[3] - v[1]) * (v[3] - v[1])) * scale, 3);
             Assert.Contains("(command \"_.-IMAGE\" \"_A\" \"" + dir.Replace('\\', '/'), lsp);
             Directory.Delete(dir, true);
         }
