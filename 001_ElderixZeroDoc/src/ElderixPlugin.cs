@@ -311,10 +311,12 @@ namespace Elderix.ZeroDoc
                     }
                     else
                     {
-                        // An existing button is reused and only its enabled and visible flags are
-                        // restored.
+                        // An existing button is reused: its enabled and visible flags are restored,
+                        // and icons that a later pass loaded are assigned.
                         if (!btn.IsEnabled) btn.IsEnabled = true;
                         if (!btn.IsVisible) btn.IsVisible = true;
+                        if (btn.Image == null) btn.Image = _img16 ?? _img32;
+                        if (btn.LargeImage == null) btn.LargeImage = _img32 ?? _img16;
                     }
                     // Set only when the toolbar collection exists; a null toolbar leaves this
                     // false and the pass is retried.
@@ -385,6 +387,8 @@ namespace Elderix.ZeroDoc
                     {
                         if (!found.IsEnabled) found.IsEnabled = true;
                         if (!found.IsVisible) found.IsVisible = true;
+                        if (found.Image == null) found.Image = _img16 ?? _img32;
+                        if (found.LargeImage == null) found.LargeImage = _img32 ?? _img16;
                     }
                     okAppMenu = true;
                 }
@@ -556,7 +560,7 @@ namespace Elderix.ZeroDoc
                 // process is started directly below without a splash.
                 if (!StartupSplash.Show(
                     _img32 ?? _img16,
-                    () => Process.Start(psi),
+                    () => Process.Start(psi)?.Dispose(),
                     ex =>
                     {
                         try
@@ -571,7 +575,7 @@ namespace Elderix.ZeroDoc
                 {
                     // Errors from this direct start go to the outer catch, not the splash error
                     // callback.
-                    Process.Start(psi);
+                    Process.Start(psi)?.Dispose();
                 }
 
                 try
