@@ -715,8 +715,9 @@ namespace Elderix.Engines
                     case "Do":
                     {
                         var nm = n >= 1 ? a[n - 1] as PdfName : null;
-                        // Every placement maps the unit square, so BBox is the CTM image of
-                        // (0,0)-(1,1) and Quad its linear part.
+                        // An image maps the unit square, so BBox is the CTM image of (0,0)-(1,1)
+                        // and Quad its linear part. A form covers its /BBox mapped by its /Matrix.
+                        double[] box = { 0, 0, 1, 1 }, boxCtm = gs.Ctm;
                         var de = new PEvt { Kind = 3, OpFirst = i, OpLast = i, Ctm = gs.Ctm, Fill = gs.Fill, FillKind = gs.FillKind, Clip = gs.Clip, FillOpaque = gs.FillOpaque };
                         if (nm != null && xobjs != null && xobjs.ContainsKey(nm.V))
                         {
@@ -740,8 +741,17 @@ namespace Elderix.Engines
                                     de.IsMask = paintsAll;
                                 }
                             }
+                            else if (xs != null && pdf.NameOf(xs.Dict, "Subtype") == "Form")
+                            {
+                                var fb = pdf.ResolveArr(xs.Dict.ContainsKey("BBox") ? xs.Dict["BBox"] : null);
+                                var fm = pdf.ResolveArr(xs.Dict.ContainsKey("Matrix") ? xs.Dict["Matrix"] : null);
+                                if (fb != null && fb.Count >= 4)
+                                    box = new[] { pdf.ToNum(fb[0]), pdf.ToNum(fb[1]), pdf.ToNum(fb[2]) - pdf.ToNum(fb[0]), pdf.ToNum(fb[3]) - pdf.ToNum(fb[1]) };
+                                if (fm != null && fm.Count >= 6)
+                                    boxCtm = Mul(new[] { pdf.ToNum(fm[0]), pdf.ToNum(fm[1]), pdf.ToNum(fm[2]), pdf.ToNum(fm[3]), pdf.ToNum(fm[4]), pdf.ToNum(fm[5]) }, gs.Ctm);
+                            }
                         }
-                        de.BBox = PageBBox(new List<PSeg> { new PSeg('r', new double[] { 0, 0, 1, 1 }) }, gs.Ctm);
+                        de.BBox = PageBBox(new List<PSeg> { new PSeg('r', box) }, boxCtm);
                         de.Quad = new[] { gs.Ctm[0], gs.Ctm[1], gs.Ctm[2], gs.Ctm[3] };
                         evts.Add(de);
                         break;
@@ -1044,15 +1054,15 @@ namespace Elderix.Engines
                 var whiteRects = new Dictionary<int, double[]>();
                 if (wipeIdx.Count > 0)
                 {
-                    // Ink is any earlier paint with a box: non-white fills, non-mask images, and
-                    // other events that have a box. Text events carry no box and never count. Grey
-                    // fills already scheduled for removal are left out.
+                    // Ink is any earlier paint with a box: non-white fills, strokes, non-mask
+                    // images, and other events that have a box. Text events carry no box and never
+                    // count. Grey fills already scheduled for removal are left out.
                     var inkGrid = new SpatialGrid(25);
                     for (int j = 0; j < evts.Count; j++)
                     {
                         PEvt e = evts[j];
                         if (e.BBox == null || replace.ContainsKey(j)) continue;
-                        bool ink = (e.Kind == 1 && e.Paint != "S" && e.Paint != "s" && e.Paint != "n" && !IsWhite(e.Fill, e.FillKind))
+                        bool ink = (e.Kind == 1 && e.Paint != "n" && (e.Paint == "S" || e.Paint == "s" || !IsWhite(e.Fill, e.FillKind)))
                             || (e.Kind == 2 && !e.IsMask) || e.Kind == 3;
                         if (ink) inkGrid.Add(j, e.BBox);
                     }
@@ -1065,7 +1075,14 @@ namespace Elderix.Engines
                         int idx = wipeIdx[k];
                         double[] wr = wipeAreas[k];
                         bool coversInk = false;
-                        foreach (int id in inkGrid.Query(wr)) if (id < idx) { coversInk = true; break; }
+                        // A stroke that pass 2 cuts under this wipe-out (solid, unclipped, safe) is
+                        // not ink here.
+                        foreach (int id in inkGrid.Query(wr))
+                        {
+                            PEvt ie = evts[id];
+                            bool cut = wipeCuts[k] && (ie.Paint == "S" || ie.Paint == "s") && !ie.ClipHere && !ie.Unsafe && !ie.Dashed;
+                            if (id < idx && !cut) { coversInk = true; break; }
+                        }
                         // A wipe-out over no earlier ink is deleted outright and ends any run. A
                         // run continues only with consecutive empty wipe-outs two events apart
                         // (grey fill plus mask), with the same x extent within 0.05 and touching
@@ -1094,7 +1111,8 @@ namespace Elderix.Engines
                 for (int j = 0; j < evts.Count; j++)
                 {
                     PEvt e = evts[j];
-                    if (e.Kind == 1 && (e.Paint == "S" || e.Paint == "s") && !e.ClipHere && !e.Unsafe && e.BBox != null)
+                    // A dashed stroke is not cut: its rebuilt pieces would restart the dash pattern.
+                    if (e.Kind == 1 && (e.Paint == "S" || e.Paint == "s") && !e.ClipHere && !e.Unsafe && !e.Dashed && e.BBox != null)
                         strokeGrid.Add(j, Inflate(e.BBox, e.Lw * Scale(e.Ctm)));
                 }
 

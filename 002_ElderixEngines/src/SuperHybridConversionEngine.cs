@@ -285,12 +285,12 @@ namespace Elderix.Engines
 
         /// <summary>
         /// Null or blank becomes "PDF_Geometry". Characters not allowed in layer names become '_',
-        /// e.g. "A/B" gives "A_B".
+        /// e.g. "A/B" or "A,B" gives "A_B".
         /// </summary>
         private static string SanitizeLayer(string lay)
         {
             if (string.IsNullOrWhiteSpace(lay)) return "PDF_Geometry";
-            return System.Text.RegularExpressions.Regex.Replace(lay, @"[<>\/\\"":;?\*\|=`]", "_");
+            return System.Text.RegularExpressions.Regex.Replace(lay, @"[<>\/\\"":;?\*\|=`,]", "_");
         }
     }
 

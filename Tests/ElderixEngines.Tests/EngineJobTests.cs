@@ -16,7 +16,7 @@ namespace Elderix.Engines.Tests
         private const string Drawing =
             "2 w 10 10 m 110 10 l S 20 20 50 30 re S " +
             "150 50 m 150 63.807 138.807 75 125 75 c 111.193 75 100 63.807 100 50 c S " +
-            "BT /F1 12 Tf 10 80 Td (Hello) Tj ET";
+            "BT /F1 12 Tf 10 80 Td (Hello) Tj ET /OC << /Name (Walls,North) >> BDC 0 95 m 5 95 l S EMC";
         private const string Font = "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>";
 
         [Theory]
@@ -40,6 +40,7 @@ namespace Elderix.Engines.Tests
             Assert.StartsWith(note, ctx.Notes);
             string text = File.ReadAllText(dxf);
             Assert.Contains("LINE\r\n8\r\nPDF_Geometry\r\n62\r\n7\r\n10\r\n10.000000\r\n20\r\n10.000000\r\n11\r\n110.000000\r\n21\r\n10.000000", text);
+            Assert.Contains("LINE\r\n8\r\nWalls_North\r\n", text);
             Assert.Contains("TEXT\r\n8\r\nPDF_Text\r\n62\r\n7\r\n10\r\n10.000000\r\n20\r\n80.000000\r\n40\r\n12.000000", text);
             Assert.Equal(polylines, CountOf(text, "\r\nPOLYLINE\r\n"));
             // The curve profiles fit the two quarter-circle curves as arcs about (125, 50).

@@ -48,6 +48,13 @@ namespace Elderix.Engines.Tests
             // A 50% grey rectangle hidden by a white stencil mask is wiped out.
             string mask = MiniPdf.Stream("/Subtype /Image /Width 8 /Height 1 /ImageMask true /BitsPerComponent 1", "\0");
             Assert.Contains("wipeouts=1", Repair("0.50196 g 10 10 50 50 re f 1 g q 50 0 0 50 10 10 cm /M Do Q", "<< /XObject << /M 5 0 R >> >>", mask));
+            // One over earlier ink that it does not cut keeps a white rectangle: an empty one over a
+            // stroke, one over a dashed stroke (never cut), one over a form's box.
+            string wipe = " 1 g q 50 0 0 50 10 10 cm /M Do Q";
+            Assert.StartsWith("repair=wipeouts=1(1 white)(", Repair("0 30 m 100 30 l S 0.50196 g 10 10 0 50 re f" + wipe, "<< /XObject << /M 5 0 R >> >>", mask));
+            Assert.StartsWith("repair=wipeouts=1(1 white)(", Repair("[3 2] 0 d 0 30 m 100 30 l S 0.50196 g 10 10 50 50 re f" + wipe, "<< /XObject << /M 5 0 R >> >>", mask));
+            Assert.StartsWith("repair=wipeouts=1(1 white)(", Repair("/F Do 0.50196 g 10 10 50 50 re f" + wipe, "<< /XObject << /M 5 0 R /F 6 0 R >> >>",
+                mask, MiniPdf.Stream("/Subtype /Form /BBox [0 0 100 100]", "0 30 m 100 30 l S")));
         }
 
         [Fact]
