@@ -187,7 +187,7 @@ namespace Elderix.Setup
         public static void CleanUpUserSide(OperationResult r)
         {
             // Each failed removal only warns, so the remaining copies are still tried.
-            foreach (FoundBundle old in Discovery.FindElderixBundles().Where(b => !b.AdminOnlyRoot))
+            foreach (FoundBundle old in Discovery.FindElderixBundles().Where(b => !b.MachineWide))
             {
                 try { FileOps.RemoveFolder(old.Path); r.Info("Removed an older copy: " + old); }
                 catch (Exception ex) { r.Warn("Could not remove the older copy at " + old.Path + ": " + ex.Message); }
