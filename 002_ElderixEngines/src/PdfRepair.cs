@@ -99,6 +99,14 @@ namespace Elderix.Engines
                 a[4]*b[0] + a[5]*b[2] + b[4], a[4]*b[1] + a[5]*b[3] + b[5] };
         }
 
+        // A form's /Matrix applied before ctm; ctm alone when the form has none.
+        internal static double[] FormCtm(PdfFile pdf, PdfStreamObj xs, double[] ctm)
+        {
+            var fm = pdf.ResolveArr(xs.Dict.ContainsKey("Matrix") ? xs.Dict["Matrix"] : null);
+            if (fm == null || fm.Count < 6) return ctm;
+            return Mul(new[] { pdf.ToNum(fm[0]), pdf.ToNum(fm[1]), pdf.ToNum(fm[2]), pdf.ToNum(fm[3]), pdf.ToNum(fm[4]), pdf.ToNum(fm[5]) }, ctm);
+        }
+
         /// <summary>
         /// Inverse of an affine matrix. Returns null when |det| &lt; 1e-18, and callers then skip
         /// the edit. Example: [2 0 0 2 10 20] inverts to [0.5 0 0 0.5 -5 -10].
@@ -744,11 +752,9 @@ namespace Elderix.Engines
                             else if (xs != null && pdf.NameOf(xs.Dict, "Subtype") == "Form")
                             {
                                 var fb = pdf.ResolveArr(xs.Dict.ContainsKey("BBox") ? xs.Dict["BBox"] : null);
-                                var fm = pdf.ResolveArr(xs.Dict.ContainsKey("Matrix") ? xs.Dict["Matrix"] : null);
                                 if (fb != null && fb.Count >= 4)
                                     box = new[] { pdf.ToNum(fb[0]), pdf.ToNum(fb[1]), pdf.ToNum(fb[2]) - pdf.ToNum(fb[0]), pdf.ToNum(fb[3]) - pdf.ToNum(fb[1]) };
-                                if (fm != null && fm.Count >= 6)
-                                    boxCtm = Mul(new[] { pdf.ToNum(fm[0]), pdf.ToNum(fm[1]), pdf.ToNum(fm[2]), pdf.ToNum(fm[3]), pdf.ToNum(fm[4]), pdf.ToNum(fm[5]) }, gs.Ctm);
+                                boxCtm = FormCtm(pdf, xs, gs.Ctm);
                             }
                         }
                         de.BBox = PageBBox(new List<PSeg> { new PSeg('r', box) }, boxCtm);
@@ -1050,6 +1056,10 @@ namespace Elderix.Engines
                     nWipes++;
                 }
 
+                // The strokes pass 2 may cut: solid, unclipped and safe. A dashed stroke is not cut,
+                // because its rebuilt pieces would restart the dash pattern.
+                Func<PEvt, bool> cuttable = e => e.Kind == 1 && (e.Paint == "S" || e.Paint == "s") && !e.ClipHere && !e.Unsafe && !e.Dashed && e.BBox != null;
+
                 // Wipe-outs over earlier ink keep a white rectangle; runs of stacked empty ones merge into one.
                 var whiteRects = new Dictionary<int, double[]>();
                 if (wipeIdx.Count > 0)
@@ -1075,14 +1085,8 @@ namespace Elderix.Engines
                         int idx = wipeIdx[k];
                         double[] wr = wipeAreas[k];
                         bool coversInk = false;
-                        // A stroke that pass 2 cuts under this wipe-out (solid, unclipped, safe) is
-                        // not ink here.
-                        foreach (int id in inkGrid.Query(wr))
-                        {
-                            PEvt ie = evts[id];
-                            bool cut = wipeCuts[k] && (ie.Paint == "S" || ie.Paint == "s") && !ie.ClipHere && !ie.Unsafe && !ie.Dashed;
-                            if (id < idx && !cut) { coversInk = true; break; }
-                        }
+                        // A stroke that pass 2 cuts under this wipe-out is not ink here.
+                        foreach (int id in inkGrid.Query(wr)) if (id < idx && !(wipeCuts[k] && cuttable(evts[id]))) { coversInk = true; break; }
                         // A wipe-out over no earlier ink is deleted outright and ends any run. A
                         // run continues only with consecutive empty wipe-outs two events apart
                         // (grey fill plus mask), with the same x extent within 0.05 and touching
@@ -1111,9 +1115,7 @@ namespace Elderix.Engines
                 for (int j = 0; j < evts.Count; j++)
                 {
                     PEvt e = evts[j];
-                    // A dashed stroke is not cut: its rebuilt pieces would restart the dash pattern.
-                    if (e.Kind == 1 && (e.Paint == "S" || e.Paint == "s") && !e.ClipHere && !e.Unsafe && !e.Dashed && e.BBox != null)
-                        strokeGrid.Add(j, Inflate(e.BBox, e.Lw * Scale(e.Ctm)));
+                    if (cuttable(e)) strokeGrid.Add(j, Inflate(e.BBox, e.Lw * Scale(e.Ctm)));
                 }
 
                 var cuts = new Dictionary<int, Dictionary<long, List<double[]>>>();

@@ -193,9 +193,8 @@ namespace Elderix.Engines
                         {
                             byte[] data = pdf.DecodeStream(xs);
                             if (data == null) break;
-                            var fm = pdf.ResolveArr(xs.Dict.ContainsKey("Matrix") ? xs.Dict["Matrix"] : null);
                             var inner = gs.Copy();
-                            if (fm != null && fm.Count >= 6) inner.Ctm = PdfRepair.Mul(new[] { pdf.ToNum(fm[0]), pdf.ToNum(fm[1]), pdf.ToNum(fm[2]), pdf.ToNum(fm[3]), pdf.ToNum(fm[4]), pdf.ToNum(fm[5]) }, gs.Ctm);
+                            inner.Ctm = PdfRepair.FormCtm(pdf, xs, gs.Ctm);
                             // Each top-level form invocation is one group; nested forms share it.
                             int saved = run.GroupId;
                             if (run.Depth == 0) run.GroupId = ++run.Groups;
