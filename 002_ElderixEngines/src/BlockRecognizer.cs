@@ -214,16 +214,16 @@ namespace Elderix.Engines
                     .Take(120)
                     .ToList();
                 if (symbolGroups.Count == 0) return;
-                var recognizedLinenWarriorsIndices = new HashSet<int>();
-                var recognizedPolylinenIndices = new HashSet<int>();
-                var emissiveIndex = 1;
+                var recognizedLineIndices = new HashSet<int>();
+                var recognizedPolylineIndices = new HashSet<int>();
+                var symbolNumber = 1;
                 foreach (var grp in symbolGroups) {
                     var members = grp.ToList();
                     // The first member's geometry, at its own size, becomes the definition, centred
                     // and unrotated. Its insert therefore gets scale 1 and rotation equal to its
                     // reference angle. A member with Scale 20 against rep.Scale 10 gets scale 2.
                     var rep = members[0];
-                    var symbolName = string.Format(CultureInfo.InvariantCulture, "ELDERIX_SYM_{0:000}", emissiveIndex++);
+                    var symbolName = string.Format(CultureInfo.InvariantCulture, "ELDERIX_SYM_{0:000}", symbolNumber++);
                     // With BlockCreateAuto off, nothing is emitted or removed, though symbol
                     // numbers still advance.
                     if (ctx.BlockCreateAuto) {
@@ -253,8 +253,8 @@ namespace Elderix.Engines
                             doc.Inserts.Add(new GeomInsert(symbolName, m.Cx, m.Cy, scaleMul, rotDeg,
                                 m.Layer, m.PrimaryAci));
                             // A polyline is removed whole once any member consumed it.
-                            foreach (var li in m.LineIndices) recognizedLinenWarriorsIndices.Add(li);
-                            foreach (var pi in m.PolyIndices) recognizedPolylinenIndices.Add(pi);
+                            foreach (var li in m.LineIndices) recognizedLineIndices.Add(li);
+                            foreach (var pi in m.PolyIndices) recognizedPolylineIndices.Add(pi);
                             ctx.BlockInstances++;
                         }
                         ctx.BlocksCreated++;
@@ -262,16 +262,16 @@ namespace Elderix.Engines
                 }
 
                 // 6. Remove the consumed source geometry from the document.
-                if (ctx.BlockCreateAuto && (recognizedLinenWarriorsIndices.Count > 0 || recognizedPolylinenIndices.Count > 0)) {
+                if (ctx.BlockCreateAuto && (recognizedLineIndices.Count > 0 || recognizedPolylineIndices.Count > 0)) {
                     // The lists are rebuilt rather than edited in place, so the recorded indices
                     // stay valid while filtering.
                     var newLines = new List<GeomLine>();
                     for (var i = 0; i < doc.Lines.Count; i++)
-                        if (!recognizedLinenWarriorsIndices.Contains(i)) newLines.Add(doc.Lines[i]);
+                        if (!recognizedLineIndices.Contains(i)) newLines.Add(doc.Lines[i]);
                     doc.Lines = newLines;
                     var newPolys = new List<GeomPolyline>();
                     for (var i = 0; i < doc.Polylines.Count; i++)
-                        if (!recognizedPolylinenIndices.Contains(i)) newPolys.Add(doc.Polylines[i]);
+                        if (!recognizedPolylineIndices.Contains(i)) newPolys.Add(doc.Polylines[i]);
                     doc.Polylines = newPolys;
                 }
             }

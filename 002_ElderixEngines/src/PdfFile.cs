@@ -197,7 +197,6 @@ namespace Elderix.Engines {
                 }
             }
             // pull objects out of object streams; a later definition simply overwrites an earlier one
-            int sp = 0;
             foreach (KeyValuePair<int, long> kv in offsets.ToList()) {
                 PdfStreamObj s = GetRaw(kv.Key) as PdfStreamObj;
                 if (s == null || NameOf(s.Dict, "Type") != "ObjStm") continue;
@@ -214,7 +213,7 @@ namespace Elderix.Engines {
                 }
             }
             // a usable trailer dictionary, if any survived
-            sp = txt.LastIndexOf("trailer", StringComparison.Ordinal);
+            int sp = txt.LastIndexOf("trailer", StringComparison.Ordinal);
             if (sp >= 0) {
                 PdfLexer lx = new PdfLexer(B, sp + 7, B.Length);
                 Trailer = lx.Read() as Dictionary<string, object>;

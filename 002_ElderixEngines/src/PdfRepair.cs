@@ -412,7 +412,7 @@ namespace Elderix.Engines
             public bool BmNormal = true;     // BM Normal or Compatible
             public bool NoSMask = true;      // SMask None
             public Gs() { }
-            public Gs Copy() { var n = (Gs)this.MemberwiseClone(); return n; }
+            public Gs Copy() { return (Gs)MemberwiseClone(); }
             /// <summary>
             /// Stroke alpha is not part of this test.
             /// </summary>
@@ -2150,7 +2150,7 @@ namespace Elderix.Engines
             // Appends three things to the unchanged original bytes: a new content stream numbered
             // pdf.Size, the page rewritten under its own number and generation, and a
             // cross-reference section of the same kind as the file's last one, linked by /Prev.
-            byte[] packed = PdfStreamExtractorZlib(content);
+            byte[] packed = ZlibCompress(content);
             int contentNum = pdf.Size;
             int size = pdf.Size + 1;
             // These are shallow copies; the parsed page and resource dictionaries themselves are
@@ -2311,7 +2311,7 @@ namespace Elderix.Engines
         }
 
         // Zlib wrapper (header, deflate body, Adler-32) around raw deflate output.
-        private static byte[] PdfStreamExtractorZlib(byte[] data)
+        private static byte[] ZlibCompress(byte[] data)
         {
             using (var ms = new MemoryStream())
             {
