@@ -358,7 +358,7 @@ namespace Elderix.Setup
         }
 
         // Runs an executable with an elevation prompt, and waits.
-        // Returns 3 when the user says No to the prompt.
+        // Returns ExitCodes.ElevationRefused when the user says No to the prompt.
         public static int RunElevatedAndWait(string exe, string args, IntPtr owner)
         {
             var info = new SHELLEXECUTEINFO();
@@ -378,19 +378,19 @@ namespace Elderix.Setup
                 int err = Marshal.GetLastWin32Error();
                 Log.Write("Elevation failed, Win32 error " + err);
                 // ERROR_CANCELLED means the user declined the elevation prompt.
-                if (err == 1223) return 3; // ERROR_CANCELLED
-                return 1;
+                if (err == 1223) return ExitCodes.ElevationRefused; // ERROR_CANCELLED
+                return ExitCodes.Failed;
             }
             // ShellExecuteEx can succeed without handing back a process handle. With nothing to
             // wait on, it counts as failure.
-            if (info.hProcess == IntPtr.Zero) return 1;
+            if (info.hProcess == IntPtr.Zero) return ExitCodes.Failed;
             try
             {
                 // Blocks the calling thread with no timeout until the child exits.
                 WaitForSingleObject(info.hProcess, uint.MaxValue);
                 uint code;
-                // If the exit code cannot be read, the result is 1.
-                return GetExitCodeProcess(info.hProcess, out code) ? (int)code : 1;
+                // If the exit code cannot be read, the result is ExitCodes.Failed.
+                return GetExitCodeProcess(info.hProcess, out code) ? (int)code : ExitCodes.Failed;
             }
             finally { CloseHandle(info.hProcess); }
         }

@@ -59,7 +59,7 @@ namespace Elderix.Setup
             {
                 if (scope == InstallScope.AllUsers && !Native.IsElevated())
                 {
-                    r.Fail(3, "Installing for all users needs administrator rights.");
+                    r.Fail(ExitCodes.ElevationRefused, "Installing for all users needs administrator rights.");
                     return r;
                 }
 
@@ -68,20 +68,20 @@ namespace Elderix.Setup
                 if (!VerifyResource("ELDERIX.Payload.zip", SetupInfo.PayloadSha256) ||
                     !VerifyResource("ELDERIX.Help.zip", SetupInfo.HelpSha256))
                 {
-                    r.Fail(4, "This setup file is damaged or incomplete. Download it again.");
+                    r.Fail(ExitCodes.PayloadDamaged, "This setup file is damaged or incomplete. Download it again.");
                     return r;
                 }
 
                 string blocker = Discovery.BusyMessage();
                 if (blocker != null)
                 {
-                    r.Fail(2, blocker);
+                    r.Fail(ExitCodes.AutoCadRunning, blocker);
                     return r;
                 }
 
                 if (includeUserSide && Discovery.FindStoreInstalls().Count > 0)
                 {
-                    r.Fail(5, StoreMessage);
+                    r.Fail(ExitCodes.StoreVersionInstalled, StoreMessage);
                     return r;
                 }
 
@@ -177,7 +177,7 @@ namespace Elderix.Setup
             {
                 // Nothing done before the failure is rolled back, so the plug-in folder may
                 // already be replaced or older copies removed.
-                r.Fail(1, "Setup could not finish: " + ex.Message);
+                r.Fail(ExitCodes.Failed, "Setup could not finish: " + ex.Message);
                 Log.Write(ex.ToString());
             }
             return r;
@@ -308,14 +308,14 @@ namespace Elderix.Setup
             {
                 if (scope == InstallScope.AllUsers && !Native.IsElevated())
                 {
-                    r.Fail(3, "Removing an all-users installation needs administrator rights.");
+                    r.Fail(ExitCodes.ElevationRefused, "Removing an all-users installation needs administrator rights.");
                     return r;
                 }
 
                 string blocker = Discovery.BusyMessage();
                 if (blocker != null)
                 {
-                    r.Fail(2, blocker);
+                    r.Fail(ExitCodes.AutoCadRunning, blocker);
                     return r;
                 }
 
@@ -345,7 +345,7 @@ namespace Elderix.Setup
             }
             catch (Exception ex)
             {
-                r.Fail(1, "Uninstall could not finish: " + ex.Message);
+                r.Fail(ExitCodes.Failed, "Uninstall could not finish: " + ex.Message);
                 Log.Write(ex.ToString());
             }
             return r;

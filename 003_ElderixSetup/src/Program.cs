@@ -61,7 +61,7 @@ namespace Elderix.Setup
                 Engine.RemoveUserSettings(r);
                 if (!opts.Quiet)
                     MessageBox.Show(string.Join("\n", r.Messages.Select(m => m.ToString())), Product.Name + " Setup",
-                        MessageBoxButtons.OK, r.ExitCode == 0 ? MessageBoxIcon.Information : MessageBoxIcon.Error);
+                        MessageBoxButtons.OK, r.ExitCode == ExitCodes.Success ? MessageBoxIcon.Information : MessageBoxIcon.Error);
                 return r.ExitCode;
             }
             if (opts.Quiet)
@@ -70,7 +70,7 @@ namespace Elderix.Setup
                 if (scope == InstallScope.AllUsers && !Native.IsElevated())
                 {
                     r = RunAllUsersHelper(opts, false, IntPtr.Zero);
-                    if (r.ExitCode == 0) Engine.CleanUpUserSide(r);
+                    if (r.ExitCode == ExitCodes.Success) Engine.CleanUpUserSide(r);
                 }
                 else r = Engine.Install(scope, null, true);
                 return r.ExitCode;
@@ -149,7 +149,7 @@ namespace Elderix.Setup
                 var info = new FileInfo(opts.ResultPath);
                 if (info.Exists && info.Length > 0) return OperationResult.LoadFrom(opts.ResultPath);
                 var r = new OperationResult();
-                r.Fail(code == 0 ? ExitCodes.Failed : code, code == ExitCodes.ElevationRefused
+                r.Fail(code == ExitCodes.Success ? ExitCodes.Failed : code, code == ExitCodes.ElevationRefused
                     ? "Administrator permission was not given."
                     : "The administrator part of setup ended without a result (code " + code + ").");
                 return r;

@@ -28,7 +28,7 @@ namespace Elderix.Setup
         /// Stays at this value unless InstallDone runs, so closing before an install finishes
         /// reports this code.
         /// </summary>
-        public int ExitCode = 1602;
+        public int ExitCode = ExitCodes.Cancelled;
 
         // Welcome
         readonly Label welcomeProducts = NewText("");
@@ -133,7 +133,7 @@ namespace Elderix.Setup
             FillWelcome();
             // A scope given in the options wins over the suggested default unless it is Unspecified.
             InstallScope suggest = opts.Scope != InstallScope.Unspecified ? opts.Scope : Program.DefaultScope();
-            (suggest == InstallScope.CurrentUser ? (RadioButton)rbMe : rbAll).Checked = true;
+            (suggest == InstallScope.CurrentUser ? rbMe : rbAll).Checked = true;
             ShowPage(0);
         }
 
@@ -453,7 +453,7 @@ namespace Elderix.Setup
                         report(new Message(Severity.Info, "Waiting for administrator permission..."));
                         result = Program.RunAllUsersHelper(opts, false, owner);
                         foreach (Message m in result.Messages) report(m);
-                        if (result.ExitCode == 0)
+                        if (result.ExitCode == ExitCodes.Success)
                         {
                             // On success, the user-side cleanup runs in this non-elevated process
                             // and reports live.
@@ -468,7 +468,7 @@ namespace Elderix.Setup
                     // Any exception becomes a failed result with exit code 1. InstallDone then
                     // always runs and leaves page 3, where closing is otherwise refused.
                     result = new OperationResult();
-                    result.Fail(1, ex.Message);
+                    result.Fail(ExitCodes.Failed, ex.Message);
                 }
                 BeginInvoke(new Action(() => { InstallDone(scope, result); }));
             });
@@ -479,7 +479,7 @@ namespace Elderix.Setup
 
         void InstallDone(InstallScope scope, OperationResult r)
         {
-            installed = (r.ExitCode == 0);
+            installed = (r.ExitCode == ExitCodes.Success);
             installedScope = scope;
             // The form's exit code becomes the install result, replacing the default.
             ExitCode = r.ExitCode;
@@ -502,9 +502,9 @@ namespace Elderix.Setup
             }
             else
             {
-                // Exit code 2 gets the close-first title; every other failure gets the generic
+                // AutoCadRunning gets the close-first title; every other failure gets the generic
                 // one.
-                finishTitle.Text = r.ExitCode == 2 ? "Close AutoCAD and DWG Sheet Stream first" : "Setup could not finish";
+                finishTitle.Text = r.ExitCode == ExitCodes.AutoCadRunning ? "Close AutoCAD and DWG Sheet Stream first" : "Setup could not finish";
                 finishText.Text = "Read the messages below, fix the problem and run setup again.";
                 cbStartAcad.Visible = false;
                 cbTutorial.Visible = false;
