@@ -224,7 +224,7 @@ namespace Elderix.Setup
             return Path.Combine(s == InstallScope.AllUsers ? ProgramFiles : UserAppData, "Autodesk", "ApplicationPlugins");
         }
 
-        public static string BundlePath(InstallScope s) { return Path.Combine(PluginsRoot(s), "ELDERIX.bundle"); }
+        public static string BundlePath(InstallScope s) { return Path.Combine(PluginsRoot(s), Product.BundleFolder); }
 
         public static string SupportDir(InstallScope s)
         {
@@ -235,7 +235,7 @@ namespace Elderix.Setup
 
         public static string StartMenuDir(InstallScope s)
         {
-            return Path.Combine(s == InstallScope.AllUsers ? CommonPrograms : UserPrograms, "DWG Sheet Stream");
+            return Path.Combine(s == InstallScope.AllUsers ? CommonPrograms : UserPrograms, Product.StartMenuFolder);
         }
 
         // Every folder an Autodesk product looks in for plugins.
@@ -621,8 +621,8 @@ namespace Elderix.Setup
                     string pcode, ucode, ver;
                     ReadPackage(pc, out pcode, out ucode, out ver);
                     // Either code is enough. If neither matches, the file check below still runs.
-                    if (string.Equals(pcode, "{B779B53C-4AAC-45A8-BECF-8A3C126DAD74}", StringComparison.OrdinalIgnoreCase) ||
-                        string.Equals(ucode, "{93229737-740C-4542-BA52-5E7E75A369A9}", StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(pcode, Product.ProductCode, StringComparison.OrdinalIgnoreCase) ||
+                        string.Equals(ucode, Product.UpgradeCode, StringComparison.OrdinalIgnoreCase))
                         return true;
                 }
                 string contents = Path.Combine(dir, "Contents");
@@ -706,7 +706,7 @@ namespace Elderix.Setup
                         foreach (string sub in unin.GetSubKeyNames())
                         {
                             // This setup's own uninstall key.
-                            if (string.Equals(sub, "Obvevio.DWGSheetStream", StringComparison.OrdinalIgnoreCase)) continue; // that is us
+                            if (string.Equals(sub, Product.UninstallKeyName, StringComparison.OrdinalIgnoreCase)) continue; // that is us
                             using (var k = unin.OpenSubKey(sub))
                             {
                                 if (k == null) continue;
@@ -732,7 +732,7 @@ namespace Elderix.Setup
         {
             try
             {
-                using (var k = Registry_.OpenUninstall(scope, false))
+                using (var k = UninstallRegistry.OpenUninstall(scope, false))
                 {
                     // Null when the key is missing or unreadable. Each value can still be null on
                     // its own.
@@ -750,14 +750,14 @@ namespace Elderix.Setup
         }
     }
 
-    static class Registry_
+    static class UninstallRegistry
     {
         public static RegistryKey OpenUninstall(InstallScope scope, bool writable)
         {
             var hive = scope == InstallScope.AllUsers ? RegistryHive.LocalMachine : RegistryHive.CurrentUser;
             // Machine-wide uses the 64-bit view, so 32-bit and 64-bit callers reach the same key.
             var view = scope == InstallScope.AllUsers ? RegistryView.Registry64 : RegistryView.Default;
-            const string sub = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\Obvevio.DWGSheetStream";
+            const string sub = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + Product.UninstallKeyName;
             var root = RegistryKey.OpenBaseKey(hive, view);
             // Writable access creates the key if it is missing. Read-only access returns null when
             // it is absent.
@@ -772,7 +772,7 @@ namespace Elderix.Setup
             using (var unin = root.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall", true))
             {
                 // With false, a missing key is not an error.
-                if (unin != null) unin.DeleteSubKeyTree("Obvevio.DWGSheetStream", false);
+                if (unin != null) unin.DeleteSubKeyTree(Product.UninstallKeyName, false);
             }
         }
     }

@@ -114,7 +114,7 @@ namespace Elderix.Setup
                 string support = Paths.SupportDir(scope);
                 Directory.CreateDirectory(support);
                 string self = Application.ExecutablePath;
-                string supportExe = Path.Combine(support, "ELDERIX.exe");
+                string supportExe = Path.Combine(support, Product.SetupExeName);
                 // Copying a file onto itself throws, so this step is skipped when setup already
                 // runs from the support folder.
                 if (!Paths.Same(self, supportExe))
@@ -157,9 +157,9 @@ namespace Elderix.Setup
                 {
                     string startMenu = Paths.StartMenuDir(scope);
                     Directory.CreateDirectory(startMenu);
-                    Shortcuts.Create(Path.Combine(startMenu, "DWG Sheet Stream.lnk"), supportExe, null,
+                    Shortcuts.Create(Path.Combine(startMenu, Product.LaunchShortcutName), supportExe, null,
                         "Batch-convert PDF drawings to DWG with AutoCAD (opens without a drawing)", supportExe + ",0");
-                    Shortcuts.Create(Path.Combine(startMenu, "DWG Sheet Stream Help and Tutorials.lnk"),
+                    Shortcuts.Create(Path.Combine(startMenu, Product.HelpShortcutName),
                         Path.Combine(help, "index.html"), null,
                         "Help and tutorials for the DWG Sheet Stream AutoCAD plug-in", supportExe + ",0");
                     r.Info("Added \"DWG Sheet Stream\" to the Start menu.");
@@ -200,7 +200,7 @@ namespace Elderix.Setup
                 try
                 {
                     RemoveSupportFiles(InstallScope.CurrentUser, r);
-                    Registry_.DeleteUninstall(InstallScope.CurrentUser);
+                    UninstallRegistry.DeleteUninstall(InstallScope.CurrentUser);
                     r.Info("Removed the earlier \"Only for me\" installation entry.");
                 }
                 catch (Exception ex) { r.Warn("Could not remove the earlier \"Only for me\" installation entry: " + ex.Message); }
@@ -257,7 +257,7 @@ namespace Elderix.Setup
             try
             {
                 RemoveSupportFiles(other, r);
-                Registry_.DeleteUninstall(other);
+                UninstallRegistry.DeleteUninstall(other);
                 r.Info("Removed the earlier \"Only for me\" installation entry.");
             }
             catch (Exception ex) { r.Warn("Could not remove the earlier installation entry: " + ex.Message); }
@@ -273,10 +273,10 @@ namespace Elderix.Setup
         {
             string scopeArg = scope == InstallScope.AllUsers ? " /allusers" : " /currentuser";
             long size = (FileOps.FolderSize(bundle) + FileOps.FolderSize(support)) / 1024;
-            using (RegistryKey key = Registry_.OpenUninstall(scope, true))
+            using (RegistryKey key = UninstallRegistry.OpenUninstall(scope, true))
             {
-                key.SetValue("DisplayName", "DWG Sheet Stream", RegistryValueKind.String);
-                key.SetValue("DisplayVersion", "1.1.1", RegistryValueKind.String);
+                key.SetValue("DisplayName", Product.Name, RegistryValueKind.String);
+                key.SetValue("DisplayVersion", SetupInfo.Version, RegistryValueKind.String);
                 key.SetValue("Publisher", "Jordan Sample", RegistryValueKind.String);
                 key.SetValue("DisplayIcon", supportExe + ",0", RegistryValueKind.String);
                 key.SetValue("InstallLocation", bundle, RegistryValueKind.String);
@@ -340,7 +340,7 @@ namespace Elderix.Setup
                 // The support files and entry go even when the bundle was left in place, so the
                 // entry disappears either way.
                 RemoveSupportFiles(scope, r);
-                Registry_.DeleteUninstall(scope);
+                UninstallRegistry.DeleteUninstall(scope);
                 r.Info("DWG Sheet Stream was removed. AutoCAD drops its ribbon button the next time it starts.");
             }
             catch (Exception ex)
@@ -397,7 +397,7 @@ namespace Elderix.Setup
             string support = Paths.SupportDir(scope);
             if (!Directory.Exists(support)) return;
             string parent = Path.GetDirectoryName(support);
-            string supportExe = Path.Combine(support, "ELDERIX.exe");
+            string supportExe = Path.Combine(support, Product.SetupExeName);
 
             if (File.Exists(supportExe) && FileOps.IsLocked(supportExe))
                 FileOps.MoveAside(supportExe, r); // the setup program being removed may still be running

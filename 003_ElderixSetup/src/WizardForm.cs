@@ -520,7 +520,7 @@ namespace Elderix.Setup
                 // logged, and the form still closes.
                 if (cbTutorial.Visible && cbTutorial.Checked)
                 {
-                    string html = Path.Combine(Paths.SupportDir(installedScope), "Help", "01-install.html");
+                    string html = Path.Combine(Paths.SupportDir(installedScope), "Help", Product.TutorialPage);
                     try { if (File.Exists(html)) OpenAsUser(html); }
                     catch (Exception ex) { Log.Write("Could not open tutorial: " + ex.Message); }
                 }
